@@ -367,7 +367,7 @@ public class MainForm : Form
                 if (first != null)
                 {
                     var (msg1, r1) = MsgBuilder.Parse(first, out var m1);
-                    if (msg1 == Msg.Hello) viewerName = r1.ReadString();
+                    if (msg1 == Msg.ViewerHello) viewerName = r1.ReadString();
                 }
             }
             catch { /* viewer antigo não envia Hello */ }

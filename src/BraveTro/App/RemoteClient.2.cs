@@ -181,7 +181,7 @@ public class RemoteClient : IDisposable
         return (parts[0], parts.Length > 1 && int.TryParse(parts[1], out var p) ? p : defPort);
     }
 
-    static async Task<string?> ReadLineAsync(Stream s, CancellationToken ct)
+    internal static async Task<string?> ReadLineAsync(Stream s, CancellationToken ct)
     {
         var sb = new StringBuilder();
         var buf = new byte[1];

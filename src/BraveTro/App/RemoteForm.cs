@@ -3,7 +3,6 @@ using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using BraveTro.Shared;
-using BraveTro.Shared.Protocol;
 
 namespace BraveTro.App;
 
