@@ -1,0 +1,137 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using BraveTro.App;
+using BraveTro.Shared;
+using Xunit;
+
+namespace BraveTro.Tests;
+
+[Collection("Ambiente")]
+public class SessaoTests(Ambiente amb)
+{
+    string Lan => "127.0.0.1:" + amb.HostHttp.Port;
+
+    [Fact]
+    public async Task Senha_certa_da_HostHello_e_quadros_mesmo_com_a_tela_parada()
+    {
+        using var c = await amb.ConectarAsync(Lan, amb.HostHttp.AccessPassword);
+        Assert.Equal((ScreenCapturer.VirtualBounds.Width, ScreenCapturer.VirtualBounds.Height), (c.ScreenW, c.ScreenH));
+        var quadros = 0;
+        var dois = new TaskCompletionSource<bool>();
+        c.FrameReceived += bmp => { if (Interlocked.Increment(ref quadros) == 2) dois.TrySetResult(true); bmp.Dispose(); };
+        Assert.Same(dois.Task, await Task.WhenAny(dois.Task, Task.Delay(10000)));
+    }
+
+    [Fact]
+    public async Task Senha_errada_falha_e_fica_no_historico()
+    {
+        var ex = await Assert.ThrowsAnyAsync<Exception>(() => amb.ConectarAsync(Lan, "ERRADA2345"));
+        Assert.Contains("Autenticação falhou", ex.Message);
+        await Task.Delay(500);
+        Assert.Contains(History.Load(), h => h.Direcao == "Entrada" && h.Resultado == "Senha incorreta");
+    }
+
+    [Fact]
+    public async Task Arquivos_ida_e_volta()
+    {
+        using var c = await amb.ConectarAsync(Lan, amb.HostHttp.AccessPassword);
+        var local = Ambiente.NovaPasta();
+        var remoto = Ambiente.NovaPasta().Replace('/', '\\');
+        var dados = new byte[300_000];
+        new Random(7).NextBytes(dados);
+        File.WriteAllBytes(Path.Combine(local, "a.bin"), dados);
+
+        Assert.Null(await c.UploadAsync(Path.Combine(local, "a.bin"), remoto + "\\a.bin", null));
+        Assert.Contains(await c.ListDirAsync(remoto), e => e.Name == "a.bin" && !e.IsDir && e.Size == dados.Length);
+        Assert.Null(await c.DownloadAsync(remoto + "\\a.bin", Path.Combine(local, "b.bin"), null));
+        Assert.Equal(dados, File.ReadAllBytes(Path.Combine(local, "b.bin")));
+
+        Assert.Null(await c.MkdirAsync(remoto + "\\pasta"));
+        Assert.Null(await c.RenameAsync(remoto + "\\a.bin", remoto + "\\pasta\\c.bin"));
+        Assert.Contains(await c.ListDirAsync(remoto + "\\pasta"), e => e.Name == "c.bin");
+        Assert.Null(await c.DeleteAsync(remoto + "\\pasta"));
+        Assert.Empty(await c.ListDirAsync(remoto));
+        Assert.NotEmpty(await c.ListDirAsync(""));
+    }
+
+    [Fact]
+    public async Task Erros_de_arquivo_voltam_como_mensagem_do_host()
+    {
+        using var c = await amb.ConectarAsync(Lan, amb.HostHttp.AccessPassword);
+        var local = Ambiente.NovaPasta();
+        var remoto = Ambiente.NovaPasta().Replace('/', '\\');
+        File.WriteAllText(Path.Combine(local, "a.txt"), "a");
+
+        var lista = await Assert.ThrowsAnyAsync<Exception>(() => c.ListDirAsync(remoto + "\\nao-existe"));
+        Assert.Contains("nao-existe", lista.Message);
+        Assert.NotNull(await c.DownloadAsync(remoto + "\\nao-existe.txt", Path.Combine(local, "x.txt"), null));
+        Assert.NotNull(await c.UploadAsync(Path.Combine(local, "a.txt"), remoto + "\\nao-existe\\a.txt", null));
+        Assert.NotNull(await c.DeleteAsync(remoto + "\\nao-existe"));
+        // A failed upload is answered once: the next operation gets its own answer.
+        Assert.Null(await c.MkdirAsync(remoto + "\\nova"));
+        Assert.True(Directory.Exists(Path.Combine(remoto.Replace('\\', '/'), "nova")));
+    }
+
+    [Fact]
+    public async Task Area_de_transferencia_nos_dois_sentidos()
+    {
+        using var c = await amb.ConectarAsync(Lan, amb.HostHttp.AccessPassword);
+        c.SetClipboard("texto do técnico");
+        Assert.Equal("texto do técnico", await c.GetClipboardAsync());
+    }
+
+    [Fact]
+    public async Task Mensagem_adulterada_encerra_o_canal()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        using var viewerTcp = new TcpClient();
+        var aceito = l.AcceptTcpClientAsync();
+        await viewerTcp.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)l.LocalEndpoint).Port);
+        using var hostTcp = await aceito;
+        l.Stop();
+        var host = SecureChannel.AcceptAsync(hostTcp.GetStream(), "SENHA", CancellationToken.None);
+        using var viewer = await SecureChannel.ConnectAsync(viewerTcp.GetStream(), "SENHA", CancellationToken.None);
+        var (ch, _) = await host;
+        using var hostCh = ch!;
+
+        await viewer!.SendAsync(new byte[] { 1, 2, 3 }, CancellationToken.None);
+        Assert.Equal(new byte[] { 1, 2, 3 }, await hostCh.ReceiveAsync(CancellationToken.None));
+        var falso = new byte[4 + 64];
+        BitConverter.GetBytes(64).CopyTo(falso, 0);
+        await viewerTcp.GetStream().WriteAsync(falso, 0, falso.Length);
+        await Assert.ThrowsAsync<CryptographicException>(() => hostCh.ReceiveAsync(CancellationToken.None));
+        Assert.False(hostCh.IsOpen);
+    }
+}
+
+[Collection("Ambiente")]
+public class RelayTests(Ambiente amb)
+{
+    [Fact]
+    public async Task Por_ID_pelo_relay_HTTP()
+    {
+        using var c = await amb.ConectarPorIdAsync(amb.HostHttp.Id, amb.HostHttp.AccessPassword, amb.ApiUrl);
+        Assert.True(c.UsedRelay);
+        Assert.Equal(Environment.MachineName, c.MachineName);
+    }
+
+    [Fact]
+    public async Task Por_ID_pelo_relay_TCP_legado()
+    {
+        using var c = await amb.ConectarPorIdAsync(amb.HostTcp.Id, amb.HostTcp.AccessPassword, "127.0.0.1:" + amb.RelayTcpPort);
+        Assert.True(c.UsedRelay);
+        Assert.Equal(Environment.MachineName, c.MachineName);
+    }
+
+    [Fact]
+    public async Task ID_sem_host_da_maquina_offline()
+    {
+        var http = await Assert.ThrowsAnyAsync<Exception>(() => amb.ConectarAsync("999999999", "X", amb.ApiUrl));
+        Assert.Equal("Máquina offline ou ID inválido", http.Message);
+        var tcp = await Assert.ThrowsAnyAsync<Exception>(() => amb.ConectarAsync("999999999", "X", "127.0.0.1:" + amb.RelayTcpPort));
+        Assert.Equal("Máquina offline ou ID inválido", tcp.Message);
+    }
+}
