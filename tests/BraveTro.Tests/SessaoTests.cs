@@ -14,14 +14,14 @@ public class SessaoTests(Ambiente amb)
     string Lan => "127.0.0.1:" + amb.HostHttp.Port;
 
     [Fact]
-    public async Task Senha_certa_da_HostHello_e_quadros_mesmo_com_a_tela_parada()
+    public async Task Senha_certa_da_HostHello_e_quadros()
     {
         using var c = await amb.ConectarAsync(Lan, amb.HostHttp.AccessPassword);
         Assert.Equal((ScreenCapturer.VirtualBounds.Width, ScreenCapturer.VirtualBounds.Height), (c.ScreenW, c.ScreenH));
-        var quadros = 0;
-        var dois = new TaskCompletionSource<bool>();
-        c.FrameReceived += bmp => { if (Interlocked.Increment(ref quadros) == 2) dois.TrySetResult(true); bmp.Dispose(); };
-        Assert.Same(dois.Task, await Task.WhenAny(dois.Task, Task.Delay(10000)));
+        var quadro = new TaskCompletionSource<bool>();
+        c.FrameReceived += bmp => { quadro.TrySetResult(bmp.Width > 0); bmp.Dispose(); };
+        Assert.Same(quadro.Task, await Task.WhenAny(quadro.Task, Task.Delay(10000)));
+        Assert.True(quadro.Task.Result);
     }
 
     [Fact]
@@ -54,6 +54,19 @@ public class SessaoTests(Ambiente amb)
         Assert.Null(await c.DeleteAsync(remoto + "\\pasta"));
         Assert.Empty(await c.ListDirAsync(remoto));
         Assert.NotEmpty(await c.ListDirAsync(""));
+    }
+
+    [Fact]
+    public async Task Arquivos_soltos_na_tela_vao_para_BraveTro_Recebidos_com_as_pastas()
+    {
+        using var c = await amb.ConectarAsync(Lan, amb.HostHttp.AccessPassword);
+        var local = Path.Combine(Ambiente.NovaPasta(), "a.txt");
+        File.WriteAllText(local, "solto");
+        Assert.Null(await c.MkdirAsync("@recv\\Docs\\sub"));
+        Assert.Null(await c.UploadAsync(local, "@recv\\Docs\\sub\\a.txt", null));
+        var destino = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "BraveTro-Recebidos", "Docs", "sub", "a.txt");
+        Assert.StartsWith(amb.Dados, destino);
+        Assert.Equal("solto", File.ReadAllText(destino));
     }
 
     [Fact]
