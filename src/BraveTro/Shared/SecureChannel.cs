@@ -76,17 +76,19 @@ public sealed class SecureChannel : IDisposable
         int len = BitConverter.ToInt32(head, 0);
         if (len < NonceLen + MacLen) { Dispose(); throw new CryptographicException("Mensagem inválida."); }
         var body = await ReadExactAsync(_s, len, ct) ?? throw new EndOfStreamException();
-        var iv = body.Take(NonceLen).ToArray();
-        var cipher = body.Skip(NonceLen).Take(len - NonceLen - MacLen).ToArray();
-        var mac = body.Skip(len - MacLen).ToArray();
-        if (!SameBytes(mac, Mac(_macIn, _recvSeq++, iv, cipher)))
+        int macAt = len - MacLen;
+        var mac = new byte[MacLen];
+        Buffer.BlockCopy(body, macAt, mac, 0, MacLen);
+        if (!SameBytes(mac, Mac(_macIn, _recvSeq++, body, 0, macAt)))
         {
             Dispose();
             throw new CryptographicException("Mensagem adulterada: canal encerrado.");
         }
+        var iv = new byte[NonceLen];
+        Buffer.BlockCopy(body, 0, iv, 0, NonceLen);
         using var aes = Aes.Create();
         using var dec = aes.CreateDecryptor(_encIn, iv);
-        return dec.TransformFinalBlock(cipher, 0, cipher.Length);
+        return dec.TransformFinalBlock(body, NonceLen, macAt - NonceLen);
     }
 
     /// <summary>Safe from several tasks at once: each message goes out whole, in counter order.</summary>
@@ -100,13 +102,12 @@ public sealed class SecureChannel : IDisposable
             using (var aes = Aes.Create())
             using (var enc = aes.CreateEncryptor(_encOut, iv))
                 cipher = enc.TransformFinalBlock(msg, 0, msg.Length);
-            var mac = Mac(_macOut, _sendSeq++, iv, cipher);
-            using var ms = new MemoryStream(4 + iv.Length + cipher.Length + mac.Length);
-            ms.Write(BitConverter.GetBytes(iv.Length + cipher.Length + mac.Length), 0, 4);
-            ms.Write(iv, 0, iv.Length);
-            ms.Write(cipher, 0, cipher.Length);
-            ms.Write(mac, 0, mac.Length);
-            await _s.WriteAsync(ms.ToArray(), ct);
+            var frame = new byte[4 + NonceLen + cipher.Length + MacLen];
+            BitConverter.GetBytes(frame.Length - 4).CopyTo(frame, 0);
+            iv.CopyTo(frame, 4);
+            cipher.CopyTo(frame, 4 + NonceLen);
+            Mac(_macOut, _sendSeq++, frame, 4, NonceLen + cipher.Length).CopyTo(frame, frame.Length - MacLen);
+            await _s.WriteAsync(frame, ct);
             await _s.FlushAsync(ct);
         }
         finally { _sendLock.Release(); }
@@ -136,10 +137,14 @@ public sealed class SecureChannel : IDisposable
         return h.ComputeHash(Encoding.ASCII.GetBytes(who).Concat(nv).Concat(nh).ToArray());
     }
 
-    static byte[] Mac(byte[] key, long seq, byte[] iv, byte[] cipher)
+    /// <summary>HMAC of the counter and then count bytes of data (IV and ciphertext) from offset.</summary>
+    static byte[] Mac(byte[] key, long seq, byte[] data, int offset, int count)
     {
         using var h = new HMACSHA256(key);
-        return h.ComputeHash(BitConverter.GetBytes(seq).Concat(iv).Concat(cipher).ToArray());
+        var counter = BitConverter.GetBytes(seq);
+        h.TransformBlock(counter, 0, counter.Length, null, 0);
+        h.TransformFinalBlock(data, offset, count);
+        return h.Hash!;
     }
 
     static bool SameBytes(byte[] a, byte[] b)
