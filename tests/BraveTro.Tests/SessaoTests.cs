@@ -96,6 +96,16 @@ public class SessaoTests(Ambiente amb)
     }
 
     [Fact]
+    public async Task Envio_sem_conexao_nao_trava_os_envios_da_proxima_conexao()
+    {
+        // As while RemoteForm shows "reconectando": a send with no channel, then a connect.
+        using var c = new RemoteClient();
+        c.SetClipboard("antes");
+        await c.ConnectAsync(Lan, amb.HostHttp.AccessPassword, "", amb.Token);
+        Assert.Same(c.SessionReady.Task, await Task.WhenAny(c.SessionReady.Task, Task.Delay(15000)));
+    }
+
+    [Fact]
     public async Task Mensagem_adulterada_encerra_o_canal()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);

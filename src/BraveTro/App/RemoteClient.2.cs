@@ -481,7 +481,7 @@ public class RemoteClient : IDisposable
     async Task PumpAsync()
     {
         var ch = _ch;                 // snapshot: ReconnectAsync pode anular o campo no meio
-        if (ch is null) { _outQ.Clear(); return; }
+        if (ch is null) { _outQ.Clear(); Interlocked.Exchange(ref _pumping, 0); return; }
         while (_outQ.TryDequeue(out var next))
         {
             try { await ch.SendAsync(next, _cts.Token); }
