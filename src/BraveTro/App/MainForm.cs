@@ -553,8 +553,8 @@ public class MainForm : Form
         if (!_reallyClose && _cfg.MinimizeToTray && e.CloseReason == CloseReason.UserClosing)
         {
             e.Cancel = true;
-            Hide();
             ShowInTaskbar = false;
+            Hide();
             _tray?.ShowBalloonTip(2500, "BraveTro", "Continua rodando em segundo plano. Duplo clique no ícone para abrir.", ToolTipIcon.Info);
         }
     }
