@@ -2,6 +2,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Windows.Forms;
 using BraveTro.App;
 using BraveTro.Shared;
 using Xunit;
@@ -103,6 +104,39 @@ public class SessaoTests(Ambiente amb)
         c.SetClipboard("antes");
         await c.ConnectAsync(Lan, amb.HostHttp.AccessPassword, "", amb.Token);
         Assert.Same(c.SessionReady.Task, await Task.WhenAny(c.SessionReady.Task, Task.Delay(15000)));
+    }
+
+    [Fact]
+    public async Task Reconectar_abre_uma_sessao_que_o_fim_da_antiga_nao_derruba()
+    {
+        // On the window's thread, as RemoteForm reconnects when the video stalls.
+        var janela = Application.OpenForms.OfType<MainForm>().First();
+        await (Task)janela.Invoke(new Func<Task>(async () =>
+        {
+            using var c = await amb.ConectarAsync(Lan, amb.HostHttp.AccessPassword);
+            await c.ReconnectAsync();
+            Assert.Same(c.SessionReady.Task, await Task.WhenAny(c.SessionReady.Task, Task.Delay(15000)));
+            await c.SessionReady.Task;
+        }));
+    }
+
+    [Fact]
+    public async Task Conexao_que_cai_no_meio_do_download_solta_o_arquivo_local()
+    {
+        using var c = await amb.ConectarAsync(Lan, amb.HostHttp.AccessPassword);
+        var remoto = Ambiente.NovaPasta();
+        File.WriteAllBytes(Path.Combine(remoto, "grande.bin"), new byte[2_000_000]);
+        var local = Path.Combine(Ambiente.NovaPasta(), "grande.bin");
+        var caiu = new TaskCompletionSource<bool>();
+        c.Disconnected += () => caiu.TrySetResult(true);
+        _ = c.DownloadAsync(remoto.Replace('/', '\\') + "\\grande.bin", local, new AoReceber(c.Dispose));
+        Assert.Same(caiu.Task, await Task.WhenAny(caiu.Task, Task.Delay(15000)));
+        using var f = new FileStream(local, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+    }
+
+    sealed class AoReceber(Action acao) : IProgress<long>
+    {
+        public void Report(long value) => acao();
     }
 
     [Fact]

@@ -29,6 +29,7 @@ public class RemoteClient : IDisposable
     SecureChannel? _ch;
     TcpClient? _tcp;
     CancellationTokenSource _cts = new();
+    Task _loop = Task.CompletedTask;
 
     readonly ConcurrentDictionary<long, DownloadCtx> _downloads = new();
 
@@ -129,25 +130,27 @@ public class RemoteClient : IDisposable
             _ch = await SecureChannel.ConnectAsync(stream, password, hsCts.Token)
                   ?? throw new Exception("Autenticação falhou (senha de acesso incorreta?)");
         }
-        catch { _tcp?.Dispose(); throw; }
+        catch { stream.Dispose(); _tcp?.Dispose(); throw; }
 
         // informa ao controlado que queremos ver a tela
         Send(MsgBuilder.Build(Msg.ViewerHello, w => w.Write(Environment.MachineName)));
-        // Fire-and-forget: the loop reports its own end through Disconnected and by failing every
-        // pending waiter.
-        _ = ReceiveLoopAsync();
+        // Not awaited here (ReconnectAsync awaits its end): the loop reports its own end through
+        // Disconnected and by failing every pending waiter.
+        _loop = ReceiveLoopAsync();
     }
 
     /// <summary>Derruba a conexão atual e reconecta com os mesmos parâmetros.</summary>
-    public Task ReconnectAsync(CancellationToken ct = default)
+    public async Task ReconnectAsync(CancellationToken ct = default)
     {
-        // Disposing the old channel ends its receive loop. The queue is cleared so input queued
-        // for the old session is never sent on the new one.
+        // Disposing the old channel ends its receive loop, whose end is awaited so that its cleanup
+        // fails only the old session's waiters. The queue is cleared so input queued for the old
+        // session is never sent on the new one.
         try { _ch?.Dispose(); } catch { }
         try { _tcp?.Dispose(); } catch { }
         _ch = null; _tcp = null;
         _outQ.Clear();
-        return ConnectAsync(_target, _password, _relay, _token, ct);
+        await _loop;
+        await ConnectAsync(_target, _password, _relay, _token, ct);
     }
 
     static async Task<TcpClient?> TryTcpEndpointsAsync(List<(string host, int port)> eps, CancellationToken ct)
@@ -214,7 +217,7 @@ public class RemoteClient : IDisposable
         var gone = new Exception("Conexão perdida");
         foreach (var t in _results.Values) t.TrySetException(gone);
         _results.Clear();
-        foreach (var dl in _downloads.Values) dl.Done.TrySetResult("Conexão perdida");
+        foreach (var dl in _downloads.Values) { dl.Stream?.Dispose(); dl.Done.TrySetResult("Conexão perdida"); }
         _downloads.Clear();
         _pendingControl?.TrySetException(gone); _pendingControl = null;
         _pendingList?.TrySetException(gone); _pendingList = null;
@@ -410,12 +413,12 @@ public class RemoteClient : IDisposable
     {
         long tid = NextTid();
         var dl = new DownloadCtx { LocalPath = localPath, Progress = progress };
-        // The context is registered before FileGet is sent, so FileBegin cannot arrive before it
-        // exists.
+        // The context and the waiter are registered before FileGet is sent, so neither FileBegin
+        // nor a quick OpResult can arrive before they exist.
         _downloads[tid] = dl;
-        Send(MsgBuilder.Build(Msg.FileGet, w => { w.Write(tid); w.Write(remotePath); }));
         var tcs = new TaskCompletionSource<string?>();   // espera o OpResult (erro)
         _results[tid] = tcs;
+        Send(MsgBuilder.Build(Msg.FileGet, w => { w.Write(tid); w.Write(remotePath); }));
         var res = await tcs.Task;                        // erro antes do FileBegin
         var outcome = await dl.Done.Task;                // erro durante o download
         // The error from OpResult wins over the download outcome; null means success.
