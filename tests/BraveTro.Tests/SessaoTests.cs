@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using BraveTro.App;
@@ -137,6 +138,26 @@ public class SessaoTests(Ambiente amb)
     sealed class AoReceber(Action acao) : IProgress<long>
     {
         public void Report(long value) => acao();
+    }
+
+    [Fact]
+    public async Task Enter_repetido_na_senha_da_janela_conecta_uma_vez_so()
+    {
+        var janela = Application.OpenForms.OfType<MainForm>().First();
+        var alvo = "127.0.0.1:" + amb.HostTcp.Port;
+        TextBox Campo(string nome) => (TextBox)typeof(MainForm).GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(janela)!;
+        var teclar = typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        janela.Invoke(new Action(() =>
+        {
+            Campo("_txtTarget").Text = alvo;
+            Campo("_txtTargetPwd").Text = amb.HostTcp.AccessPassword;
+            teclar.Invoke(Campo("_txtTargetPwd"), new object[] { new KeyEventArgs(Keys.Enter) });
+            teclar.Invoke(Campo("_txtTargetPwd"), new object[] { new KeyEventArgs(Keys.Enter) });
+        }));
+        int Tentativas() => History.Load().Count(h => h.Direcao == "Saída" && h.Peer == alvo && h.Resultado == "Sem créditos");
+        for (var fim = DateTime.Now.AddSeconds(20); Tentativas() == 0 && DateTime.Now < fim; ) await Task.Delay(200);
+        await Task.Delay(1500);
+        Assert.Equal(1, Tentativas());
     }
 
     [Fact]

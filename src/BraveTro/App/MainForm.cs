@@ -228,7 +228,7 @@ public class MainForm : Form
         FormClosing += MainForm_FormClosing;
         FormClosed += (_, _) =>
         {
-            if (_reallyClose)
+            if (_reallyClose || !_cfg.MinimizeToTray)
             {
                 _tray?.Dispose();
                 _listener?.Stop();
@@ -351,7 +351,7 @@ public class MainForm : Form
                 {
                     SetStatus("Senha incorreta de " + peer);
                     var n = Interlocked.Increment(ref _falhasAuth); _falhaAuthEm = DateTime.Now;
-                    History.Add(new HistoryEntry { Quando = inicio, Direcao = "Entrada", Peer = peer, Modo = modo, Resultado = "Senha incorreta" });
+                    resultado = "Senha incorreta";
                     if (n >= 3) BravofenApi.LogClient(_cfg.Id, "auth_brute", $"{n} tentativas de senha falhas — throttled");
                 }
                 stream.Dispose();
@@ -451,6 +451,7 @@ public class MainForm : Form
 
     async Task ConnectAsync()
     {
+        if (!_btnConnect.Enabled) return;   // uma conexão já está em andamento
         var target = _txtTarget.Text.Trim().Replace(" ", "");
         var pwd = _txtTargetPwd.Text;
         if (string.IsNullOrEmpty(target)) { SetConnStatus("Informe o ID ou IP:porta.", Vermelho); return; }
