@@ -159,15 +159,15 @@ public class FileManagerForm : Form
     }
 
     /// <summary>
-    /// Returns the text before the last backslash, or empty at the top. Examples: "C:\x\y" gives
-    /// "C:\x", "C:\x" gives "C:", and "C:" or "\x" gives "".
+    /// Returns the text before the last backslash, keeping it after a drive letter, or empty at the
+    /// top. Examples: "C:\x\y" gives "C:\x", "C:\x" gives "C:\", and "C:\" or "\x" gives "".
     /// </summary>
     private static string ParentOf(string path)
     {
         if (string.IsNullOrEmpty(path)) return "";
         var p = path.TrimEnd('\\');
         int i = p.LastIndexOf('\\');
-        return i > 0 ? p[..i] : "";
+        return i > 0 ? p[..(p[i - 1] == ':' ? i + 1 : i)] : "";
     }
 
     // ── Transferência ──
