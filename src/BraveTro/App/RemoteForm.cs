@@ -197,34 +197,34 @@ public class RemoteForm : Form
 
     private async System.Threading.Tasks.Task UploadDroppedAsync(string[] paths)
     {
-        // Monta a lista (arquivo local → destino na area de trabalho do cliente),
-        // expandindo pastas preservando a estrutura. Pasta soltada → sobe como pasta.
-        var jobs = new List<(string local, string remoto)>();
-        foreach (var p in paths)
-        {
-            if (System.IO.File.Exists(p))
-            {
-                jobs.Add((p, "@recv\\" + System.IO.Path.GetFileName(p)));
-            }
-            else if (System.IO.Directory.Exists(p))
-            {
-                // Trailing separators are trimmed so that GetFileName returns the folder name. For
-                // example, dropping C:\x\Docs\ that holds a\b.txt uploads it as
-                // @recv\Docs\a\b.txt.
-                var baseName = System.IO.Path.GetFileName(p.TrimEnd('\\', '/'));
-                foreach (var f in System.IO.Directory.GetFiles(p, "*", System.IO.SearchOption.AllDirectories))
-                    jobs.Add((f, "@recv\\" + System.IO.Path.Combine(baseName,
-                        System.IO.Path.GetRelativePath(p, f))));
-            }
-        }
-        // Paths that are neither a file nor a folder are skipped, and a drop with nothing usable
-        // does nothing.
-        if (jobs.Count == 0) return;
-        long totalBytes = jobs.Sum(j => new System.IO.FileInfo(j.local).Length);
-        long feitos = 0;
-        int n = 0;
         try
         {
+            // Monta a lista (arquivo local → destino na area de trabalho do cliente),
+            // expandindo pastas preservando a estrutura. Pasta soltada → sobe como pasta.
+            var jobs = new List<(string local, string remoto)>();
+            foreach (var p in paths)
+            {
+                if (System.IO.File.Exists(p))
+                {
+                    jobs.Add((p, "@recv\\" + System.IO.Path.GetFileName(p)));
+                }
+                else if (System.IO.Directory.Exists(p))
+                {
+                    // Trailing separators are trimmed so that GetFileName returns the folder name.
+                    // For example, dropping C:\x\Docs\ that holds a\b.txt uploads it as
+                    // @recv\Docs\a\b.txt.
+                    var baseName = System.IO.Path.GetFileName(p.TrimEnd('\\', '/'));
+                    foreach (var f in System.IO.Directory.GetFiles(p, "*", System.IO.SearchOption.AllDirectories))
+                        jobs.Add((f, "@recv\\" + System.IO.Path.Combine(baseName,
+                            System.IO.Path.GetRelativePath(p, f))));
+                }
+            }
+            // Paths that are neither a file nor a folder are skipped, and a drop with nothing
+            // usable does nothing.
+            if (jobs.Count == 0) return;
+            long totalBytes = jobs.Sum(j => new System.IO.FileInfo(j.local).Length);
+            long feitos = 0;
+            int n = 0;
             foreach (var (local, remoto) in jobs)
             {
                 n++;
@@ -323,11 +323,10 @@ public class RemoteForm : Form
         }
         if (!string.IsNullOrEmpty(_client.MachineName) && !Text.Contains(_client.MachineName))
         {
-            BeginInvoke(new Action(() =>
-                Text = $"BraveTro — {_client.MachineName}"));
+            try { BeginInvoke(new Action(() => Text = $"BraveTro — {_client.MachineName}")); } catch { }
         }
         // This may run off the UI thread. BeginInvoke on a form whose handle is gone throws, hence
-        // both the check and the empty catch.
+        // the empty catches and the check.
         if (IsDisposed) return; // form fechando em background
         try { _screen.BeginInvoke(new Action(_screen.Invalidate)); } catch { }
     }
