@@ -13,7 +13,7 @@ public class AppConfig
     public bool MinimizeToTray { get; set; } = true;
     public bool AllowUnattended { get; set; } = false;
 
-    private static string Path_ => Path.Combine(
+    private static string FilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "BraveTro", "bravetro.json");
     private static string LegacyPath => Path.Combine(AppContext.BaseDirectory, "bravetro.json");
@@ -28,14 +28,14 @@ public class AppConfig
         {
             // The legacy copy happens only while the per-user file is absent, so it never
             // overwrites current settings.
-            if (!File.Exists(Path_) && File.Exists(LegacyPath))
+            if (!File.Exists(FilePath) && File.Exists(LegacyPath))
             {
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path_)!);
-                File.Copy(LegacyPath, Path_);   // migra config de versões anteriores
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+                File.Copy(LegacyPath, FilePath);   // migra config de versões anteriores
             }
-            if (File.Exists(Path_))
+            if (File.Exists(FilePath))
             {
-                var c = JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(Path_));
+                var c = JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(FilePath));
                 if (c != null) { c.Ensure(); return c; }
             }
         }
@@ -80,10 +80,10 @@ public class AppConfig
     {
         try
         {
-            var dir = System.IO.Path.GetDirectoryName(Path_)!;
+            var dir = Path.GetDirectoryName(FilePath)!;
             Directory.CreateDirectory(dir);
             // Write failures are swallowed, so changed settings then last only for this run.
-            File.WriteAllText(Path_, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch { }
     }

@@ -25,7 +25,7 @@ public static class History
     const int Max = 300;
     static readonly object Lock = new();
 
-    static string Path_ => Path.Combine(
+    static string FilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "BraveTro", "historico.json");
 
@@ -33,7 +33,7 @@ public static class History
     {
         lock (Lock)
         {
-            try { return JsonSerializer.Deserialize<List<HistoryEntry>>(File.ReadAllText(Path_)) ?? new(); }
+            try { return JsonSerializer.Deserialize<List<HistoryEntry>>(File.ReadAllText(FilePath)) ?? new(); }
             catch { return new(); }
         }
     }
@@ -57,8 +57,8 @@ public static class History
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path_)!);
-            File.WriteAllText(Path_, JsonSerializer.Serialize(list));
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(list));
         }
         catch { }
     }
