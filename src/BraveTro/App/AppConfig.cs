@@ -53,7 +53,7 @@ public class AppConfig
             var h = System.Security.Cryptography.SHA256.HashData(Guid.NewGuid().ToByteArray());
             // The first 8 hash bytes are read as a ulong, reduced below one billion and
             // zero-padded, so the ID is always nine digits: 42 becomes "000000042".
-            Id = ((long)(BitConverter.ToUInt64(h, 0) % 1_000_000_000)).ToString("D9");
+            Id = (BitConverter.ToUInt64(h, 0) % 1_000_000_000).ToString("D9");
         }
         if (string.IsNullOrEmpty(AccessPassword)) AccessPassword = NewPassword();
 

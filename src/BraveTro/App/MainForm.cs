@@ -366,7 +366,7 @@ public class MainForm : Form
                 var first = await ch.ReceiveAsync(introCts.Token);
                 if (first != null)
                 {
-                    var (msg1, r1) = MsgBuilder.Parse(first, out var m1);
+                    var (msg1, r1) = MsgBuilder.Parse(first, out _);
                     if (msg1 == Msg.ViewerHello) viewerName = r1.ReadString();
                 }
             }
@@ -475,7 +475,7 @@ public class MainForm : Form
             await client.SessionReady.Task;
 
             SetConnStatus("Verificando saldo…", Color.DimGray);
-            var (okUse, usosGratis, usosCred) = await BravofenApi.UseAsync(_token);
+            var (_, usosGratis, usosCred) = await BravofenApi.UseAsync(_token);
             _gratis = usosGratis; _creditos = usosCred;
             UpdateContaTab();
             resultado = "Conectado";
