@@ -32,8 +32,8 @@ public class FileManagerForm : Form
         _txtRemote.KeyDown += async (_, e) => { if (e.KeyCode == Keys.Enter) await RefreshRemoteAsync(_txtRemote.Text.Trim()); };
         var btnUp = new Button { Text = "↑", Left = 776, Top = 10, Width = 34 };
         btnUp.Click += async (_, _) => await RefreshRemoteAsync(ParentOf(_remotePath));
-        var btnRefResh = new Button { Text = "↻", Left = 814, Top = 10, Width = 34 };
-        btnRefResh.Click += async (_, _) => await RefreshRemoteAsync(_remotePath);
+        var btnRefresh = new Button { Text = "↻", Left = 814, Top = 10, Width = 34 };
+        btnRefresh.Click += async (_, _) => await RefreshRemoteAsync(_remotePath);
         var btnMk = new Button { Text = "Nova pasta", Left = 854, Top = 10, Width = 100 };
         btnMk.Click += async (_, _) => await RemoteMkdirAsync();
 
@@ -43,10 +43,10 @@ public class FileManagerForm : Form
         _lvRemote.KeyDown += async (_, e) => { if (e.KeyCode == Keys.Enter) await RemoteEnterAsync(); };
         _lvRemote.ContextMenuStrip = RemoteMenu();
 
-        var btnDown = new Button { Text = "↓ Baixar", Width = 110, Height = 30 };
-        btnDown.Click += async (_, _) => await DownloadSelectedAsync();
-        var btnUp2 = new Button { Text = "↑ Enviar", Width = 110, Height = 30 };
-        btnUp2.Click += async (_, _) => await UploadSelectedAsync();
+        var btnDownload = new Button { Text = "↓ Baixar", Width = 110, Height = 30 };
+        btnDownload.Click += async (_, _) => await DownloadSelectedAsync();
+        var btnUpload = new Button { Text = "↑ Enviar", Width = 110, Height = 30 };
+        btnUpload.Click += async (_, _) => await UploadSelectedAsync();
 
         var lblL = new Label { Text = "Local:", Left = 12, Width = 55, Font = f };
         _txtLocal = new TextBox { Left = 70, Width = 640, Font = f };
@@ -67,8 +67,8 @@ public class FileManagerForm : Form
 
         _lvRemote.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
         _lvRemote.SetBounds(12, 42, 944, 190);
-        btnDown.SetBounds(320, 238, 110, 30);
-        btnUp2.SetBounds(540, 238, 110, 30);
+        btnDownload.SetBounds(320, 238, 110, 30);
+        btnUpload.SetBounds(540, 238, 110, 30);
         lblL.Top = 282;
         _txtLocal.Top = 279; _txtLocal.Width = 700;
         btnLocal.SetBounds(776, 278, 34, 25);
@@ -80,7 +80,7 @@ public class FileManagerForm : Form
         _lblStatus.SetBounds(460, 480, 496, 20);
         _lblStatus.Anchor = AnchorStyles.Right | AnchorStyles.Left | AnchorStyles.Bottom;
 
-        Controls.AddRange(new Control[] { lblR, _txtRemote, btnUp, btnRefResh, btnMk, _lvRemote, btnDown, btnUp2,
+        Controls.AddRange(new Control[] { lblR, _txtRemote, btnUp, btnRefresh, btnMk, _lvRemote, btnDownload, btnUpload,
                                          lblL, _txtLocal, btnLocal, btnLocalUp, _lvLocal, _progress, _lblStatus });
         // The constructor cannot await, so both panes are first filled once the window is on
         // screen.

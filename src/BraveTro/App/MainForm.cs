@@ -136,14 +136,14 @@ public class MainForm : Form
         _gridHist.Columns.Add("res", "Resultado");
         _gridHist.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) ConnectFromHistory(); };
         var hbar = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = Fundo };
-        var btnRefresh = new Button { Text = "Conectar", Left = 8, Top = 6, Width = 100 }; btnRefresh.FlatStyle = FlatStyle.Flat; btnRefresh.BackColor = Color.FromArgb(220, 240, 255);
-        btnRefresh.Click += (_, _) => ConnectFromHistory();
-        var btnR = new Button { Text = "Atualizar", Left = 116, Top = 6, Width = 100 }; btnR.FlatStyle = FlatStyle.Flat;
-        btnR.Click += (_, _) => RefreshHistory();
-        var btnC = new Button { Text = "Limpar", Left = 224, Top = 6, Width = 100 }; btnC.FlatStyle = FlatStyle.Flat;
-        btnC.Click += (_, _) => { History.Clear(); RefreshHistory(); };
+        var btnReconnect = new Button { Text = "Conectar", Left = 8, Top = 6, Width = 100 }; btnReconnect.FlatStyle = FlatStyle.Flat; btnReconnect.BackColor = Color.FromArgb(220, 240, 255);
+        btnReconnect.Click += (_, _) => ConnectFromHistory();
+        var btnRefresh = new Button { Text = "Atualizar", Left = 116, Top = 6, Width = 100 }; btnRefresh.FlatStyle = FlatStyle.Flat;
+        btnRefresh.Click += (_, _) => RefreshHistory();
+        var btnClear = new Button { Text = "Limpar", Left = 224, Top = 6, Width = 100 }; btnClear.FlatStyle = FlatStyle.Flat;
+        btnClear.Click += (_, _) => { History.Clear(); RefreshHistory(); };
         var lblTip = new Label { Text = "Duplo clique conecta direto (senha salva quando a sessão foi bem-sucedida)", Left = 334, Top = 11, Width = 400, ForeColor = Color.Gray };
-        hbar.Controls.Add(btnRefresh); hbar.Controls.Add(btnR); hbar.Controls.Add(btnC); hbar.Controls.Add(lblTip);
+        hbar.Controls.Add(btnReconnect); hbar.Controls.Add(btnRefresh); hbar.Controls.Add(btnClear); hbar.Controls.Add(lblTip);
         tabHist.Controls.Add(_gridHist); tabHist.Controls.Add(hbar);
 
         // === Aba Configurações ===

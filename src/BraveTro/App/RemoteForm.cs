@@ -75,8 +75,8 @@ public class RemoteForm : Form
         _toolbar = new ToolStrip { Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden };
         var btnFiles = new ToolStripButton("Arquivos");
         btnFiles.Click += (_, _) => OpenFileManager();
-        var btnCtrlAltDel = new ToolStripButton("Clipboard → Remoto");
-        btnCtrlAltDel.Click += (_, _) =>
+        var btnClipTo = new ToolStripButton("Clipboard → Remoto");
+        btnClipTo.Click += (_, _) =>
         {
             // Clipboard.GetText throws when another process holds the clipboard, so a failure
             // simply sends nothing.
@@ -106,7 +106,7 @@ public class RemoteForm : Form
         _lblXfer = new ToolStripLabel("") { ForeColor = Color.DimGray };
         _toolbar.Items.AddRange(new ToolStripItem[]
         {
-            btnFiles, new ToolStripSeparator(), btnCtrlAltDel, btnClipFrom, btnSas, new ToolStripSeparator(),
+            btnFiles, new ToolStripSeparator(), btnClipTo, btnClipFrom, btnSas, new ToolStripSeparator(),
             new ToolStripLabel("Qualidade:"), cmbQuality, btnFull, new ToolStripSeparator(),
             _lblXfer, new ToolStripSeparator(), btnDisconnect
         });
