@@ -468,7 +468,7 @@ public class RemoteForm : Form
             // This masks off the modifier flags in the high bits of keyData, leaving only the
             // virtual-key code. Returning true marks the key down as handled; key ups still arrive
             // through OnKeyUp.
-            int vk = (int)keyData & 0xFFFF;
+            int vk = (int)(keyData & Keys.KeyCode);
             SendKey(vk, true);
             return true;
         }
@@ -496,10 +496,10 @@ public class RemoteForm : Form
     private void SendCtrlAltDel()
     {
         // envia sequência Ctrl+Alt+End como teclas pressionadas
-        int[] ctrl = { 0x11, 0x12 }; // Ctrl, Alt
+        int[] ctrl = { (int)Keys.ControlKey, (int)Keys.Menu }; // Ctrl, Alt
         foreach (var c in ctrl) SendKey(c, true);
-        SendKey(0x23, true); // End
-        SendKey(0x23, false);
+        SendKey((int)Keys.End, true);
+        SendKey((int)Keys.End, false);
         // Modifiers are released in the reverse of the order they were pressed, and the keys go
         // through SendKey so they are tracked in _downKeys.
         foreach (var c in ctrl.Reverse()) SendKey(c, false);
